@@ -93,7 +93,7 @@ namespace ChangeAddress
                             }
                             else
                             {
-                                for (int i = 0; i < data2.Length; i++)
+                                for (int i = 0; i < cnt2; i++)
                                 {
                                     fileData[wkcount] = data2[i];
                                     wkcount++;
