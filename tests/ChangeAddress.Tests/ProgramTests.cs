@@ -27,12 +27,15 @@ namespace ChangeAddress.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", temp + "/");
             dirpath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
                 + "\\LogoVista_Dic\\LVEDBRSR\\1.0\\LDUserData";
-            データ.before = new[] { BitConverter.ToString(Old1).Replace("-", ""), BitConverter.ToString(Old2).Replace("-", "") };
-            データ.after = new byte[2, 6];
+            // The shipped rows, then two of the tests' own.
+            int n = shippedBefore.Length;
+            データ.before = shippedBefore.Concat(new[] { BitConverter.ToString(Old1).Replace("-", ""), BitConverter.ToString(Old2).Replace("-", "") }).ToArray();
+            データ.after = new byte[n + 2, 6];
+            Array.Copy(shippedAfter, データ.after, shippedAfter.Length);
             for (int j = 0; j < 6; j++)
             {
-                データ.after[0, j] = New1[j];
-                データ.after[1, j] = New2[j];
+                データ.after[n, j] = New1[j];
+                データ.after[n + 1, j] = New2[j];
             }
         }
 
@@ -52,9 +55,11 @@ namespace ChangeAddress.Tests
             Write(file, Filler(5));
             var otherTitle = (byte[])Title.Clone();
             otherTitle[33] = 0xC6;
-            Bookmark(file, otherTitle, Old1);
-            int second = Bookmark(file, Title, Old2);
+            byte[] shipped = Hex(shippedBefore[0]); // a listed address that starts with 0x8C
+            Bookmark(file, otherTitle, shipped);
+            int second = Bookmark(file, Title, Old2); // right after that 0x8C
             Bookmark(file, Title, Unlisted);
+            int third = Bookmark(file, Title, shipped);
             Write(file, new byte[] { 0x8C, 0xBB, 0x8D, 0xDD }); // 現在: a 0x8C in the last 34 bytes
             byte[] input = file.ToArray();
 
@@ -63,6 +68,7 @@ namespace ChangeAddress.Tests
 
             byte[] expected = Patch(input, first, New1);
             expected = Patch(expected, second, New2);
+            expected = Patch(expected, third, Enumerable.Range(0, 6).Select(j => shippedAfter[0, j]).ToArray());
             Assert.Equal(expected, File.ReadAllBytes(dirpath + "\\LVEDBRSR.bmk"));
         }
 

@@ -95,6 +95,13 @@ namespace ChangeAddress
                             {
                                 for (int i = 0; i < cnt2; i++)
                                 {
+                                    if (data2[i] == 0x8C)
+                                    {
+                                        //次の辞典名の0x8Cかもしれないので、そこから読み直す
+                                        fn.Seek(i - cnt2, SeekOrigin.Current);
+                                        cnt2 = i;
+                                        break;
+                                    }
                                     fileData[wkcount] = data2[i];
                                     wkcount++;
                                 }
@@ -380,7 +387,7 @@ namespace ChangeAddress
         internal class データ
         {
             //変更前アドレス アドレスの長さを測る場合はLengthを取る
-            public static string[] before = { "8C9183588379834383938CEA8EAB93A2","8C9183588379834383938CEA8EAB93A3" };
+            public static string[] before = { "8CEA8EAB93A2","8CEA8EAB93A3" };
 
             //変更後アドレス　配列サイズは合わせる
             public static byte[,] after = { { 0x8c, 0xb9, 0x95, 0xf1, 0x8d, 0xdd },
