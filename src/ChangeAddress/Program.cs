@@ -359,7 +359,7 @@ namespace ChangeAddress
 
                 //最終更新行
                 data = new byte[remaining];
-                cnt = fn.Read(data, 0, Math.Min(remaining, remaining));
+                cnt = fn.Read(data, 0, remaining);
                 for (int i = 0; i < data.Length; i++)
                 {
                     fileData[wkcount] = data[i];
